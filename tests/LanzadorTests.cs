@@ -80,12 +80,14 @@ sealed class Partida : IDisposable {
 
 public class LanzadorTests {
     static readonly Type Lanzador;
+    static readonly string Latido;
 
     // CARPETA se fija al tocar Lanzador por primera vez: antes, los datos locales van a una
     // carpeta temporal y no a los del usuario.
     static LanzadorTests() {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "lanoche-pruebas"));
         Lanzador = Type.GetType("Lanzador, LaNocheEterna", true);
+        Latido = (string)Lanzador.GetField("LATIDO", BindingFlags.NonPublic | BindingFlags.Static).GetRawConstantValue();
     }
 
     static object Llamar(string metodo) {
@@ -159,8 +161,7 @@ public class LanzadorTests {
     [Fact]
     public void La_pagina_lleva_el_latido_justo_antes_de_body() {
         using (var p = new Partida(false).Arrancar()) {
-            string latido = (string)Lanzador.GetField("LATIDO", BindingFlags.NonPublic | BindingFlags.Static).GetRawConstantValue();
-            Assert.EndsWith("<h1>La Noche Eterna</h1>\n" + latido + "</body></html>\n", Pedir(p.Puerto, "/"));
+            Assert.EndsWith("<h1>La Noche Eterna</h1>\n" + Latido + "</body></html>\n", Pedir(p.Puerto, "/"));
         }
     }
 
@@ -179,8 +180,7 @@ public class LanzadorTests {
             Assert.False(resultado.Errors.HasErrors);
 
             p.Arrancar(opciones.OutputAssembly);
-            string latido = (string)Lanzador.GetField("LATIDO", BindingFlags.NonPublic | BindingFlags.Static).GetRawConstantValue();
-            Assert.EndsWith("\r\n\r\n<p>x</p>" + latido, Pedir(p.Puerto, "/"));
+            Assert.EndsWith("\r\n\r\n<p>x</p>" + Latido, Pedir(p.Puerto, "/"));
             Assert.Contains("Content-Type: application/octet-stream", Pedir(p.Puerto, "/datos.xyz"));
         }
     }
