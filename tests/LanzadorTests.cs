@@ -90,10 +90,6 @@ public class LanzadorTests {
         Latido = (string)Lanzador.GetField("LATIDO", BindingFlags.NonPublic | BindingFlags.Static).GetRawConstantValue();
     }
 
-    static object Llamar(string metodo) {
-        return Lanzador.GetMethod(metodo, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-    }
-
     static NetworkStream Conectar(int puerto) {
         var red = new TcpClient("127.0.0.1", puerto).GetStream();
         red.ReadTimeout = 5000;
@@ -238,14 +234,15 @@ public class LanzadorTests {
 
     [Fact]
     public void El_perfil_sigue_en_uso_mientras_el_lockfile_esta_abierto() {
-        string perfil = (string)Llamar("Perfil");
+        Func<string, object> llamar = metodo => Lanzador.GetMethod(metodo, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+        string perfil = (string)llamar("Perfil");
         Directory.CreateDirectory(perfil);
         string marca = Path.Combine(perfil, "lockfile");
         File.Delete(marca);
-        Assert.False((bool)Llamar("PerfilEnUso"));
+        Assert.False((bool)llamar("PerfilEnUso"));
         using (File.Open(marca, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
-            Assert.True((bool)Llamar("PerfilEnUso"));
-        Assert.False((bool)Llamar("PerfilEnUso"));
+            Assert.True((bool)llamar("PerfilEnUso"));
+        Assert.False((bool)llamar("PerfilEnUso"));
     }
 
     [Fact]
