@@ -146,8 +146,8 @@ internal static class Lanzador {
             var peticion = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + puerto + "/__lanoche");
             peticion.Timeout = 700;
             peticion.Proxy = null;
-            using (var reply = (HttpWebResponse)peticion.GetResponse())
-            using (var lector = new StreamReader(reply.GetResponseStream()))
+            using (var respuesta = (HttpWebResponse)peticion.GetResponse())
+            using (var lector = new StreamReader(respuesta.GetResponseStream()))
                 return lector.ReadToEnd().Trim() == MARCA;
         } catch { return false; }
     }
