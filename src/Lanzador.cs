@@ -143,10 +143,10 @@ internal static class Lanzador {
     /// </summary>
     static bool EsNuestro(int puerto) {
         try {
-            var peticion = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + puerto + "/__lanoche");
+            var peticion = WebRequest.Create("http://127.0.0.1:" + puerto + "/__lanoche");
             peticion.Timeout = 700;
             peticion.Proxy = null;
-            using (var respuesta = (HttpWebResponse)peticion.GetResponse())
+            using (var respuesta = peticion.GetResponse())
             using (var lector = new StreamReader(respuesta.GetResponseStream()))
                 return lector.ReadToEnd().Trim() == MARCA;
         } catch { return false; }
